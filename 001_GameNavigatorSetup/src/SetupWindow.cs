@@ -218,6 +218,7 @@ internal sealed class SetupWindow : Form
         string version;
         string expectedHash;
         long size;
+        IReadOnlyList<Uri> sources;
         using (var manifest = JsonDocument.Parse(await SetupHttpTransport.ReadManifestAsync(
             client,
             new Uri(Server + "/downloads/play/latest.json"),
@@ -235,6 +236,7 @@ internal sealed class SetupWindow : Form
             version = root.GetProperty("version").GetString()!;
             expectedHash = root.GetProperty("sha256").GetString()!;
             size = root.GetProperty("size").GetInt64();
+            sources = SetupPackageDownload.Sources(root, new Uri(Server + "/downloads/play/play-win-x64.zip"));
             // Only the file name is compared, so any directory part in the "file" value is
             // ignored.
             if (Path.GetFileName(root.GetProperty("file").GetString()!) != "play-win-x64.zip")
@@ -244,10 +246,13 @@ internal sealed class SetupWindow : Form
         var destination = Path.Combine(directory, "play.zip");
         var watch = Stopwatch.StartNew();
         var lastPaint = TimeSpan.Zero;
-        await SetupHttpTransport.DownloadAsync(
+        await SetupPackageDownload.DownloadAsync(
             client,
-            new Uri(Server + "/downloads/play/play-win-x64.zip"),
+            sources,
             destination,
+            size,
+            expectedHash,
+            cancellation,
             received =>
             {
                 // Repaints at most about every 200 ms, but the final chunk (received == size)
@@ -271,8 +276,7 @@ internal sealed class SetupWindow : Form
                         "Téléchargement de Play\n{0}\nÉcoulé {1}. La vérification et l’installation suivent."),
                         amount, watch.Elapsed.ToString(@"mm\:ss"));
                 }
-            },
-            cancellation);
+            });
         return destination;
     }
 
@@ -301,7 +305,7 @@ internal sealed class SetupWindow : Form
             ReadInstalledPlayVersion(root),
             ReleaseManifestTrust.ReadSequence(Path.Combine(root, "release-sequence.txt")));
         if (decision.Status == ReleaseManifestStatus.Rejected) RejectRelease(decision.Reason);
-        if (decision.Status == ReleaseManifestStatus.Unsigned)
+        if (decision.Status == ReleaseManifestStatus.UnsignedWarning)
         {
             releaseUnsigned = true;
             return;

@@ -45,3 +45,21 @@ public sealed record LiveReaderManifest(
     IReadOnlyList<string> Arguments,
     int TimeoutMilliseconds,
     int MaximumOutputCharacters);
+
+/// <summary>
+/// The reader binary that a manifest names, described by file name, hash and size as a pack file
+/// is.
+/// </summary>
+public sealed record LiveReaderBinary(
+    string FileName,
+    string Sha256,
+    long SizeBytes);
+
+/// <summary>
+/// What a signature check of the reader binary needs: the algorithm, the key it was made with, and
+/// the signature itself as base64.
+/// </summary>
+public sealed record LiveReaderSigning(
+    string Algorithm,
+    string KeyId,
+    string Signature);

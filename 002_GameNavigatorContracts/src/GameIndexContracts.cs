@@ -51,3 +51,12 @@ public sealed record GameNavigationPackInstallationRequest(
     string InstallId,
     string Version,
     string Status);
+
+/// <summary>
+/// The progression data of one pack decision: its chapters, the quest mappings onto their
+/// objectives, and the sources they cite.
+/// </summary>
+public sealed record ProgressionGuide(
+    IReadOnlyList<ProgressionChapter> Chapters,
+    IReadOnlyList<ProgressionQuestMapping> QuestMappings,
+    IReadOnlyList<ProgressionSource> Sources);

@@ -80,7 +80,7 @@ public static partial class GameNavigationPackTrust
                 if (path != relativePath) return;
                 if (bytes.Length > maximumBytes) throw new InvalidDataException();
                 captured = bytes.ToArray();
-            }) != PackTrustDiagnostic.Verified || captured is null) throw new InvalidDataException();
+            }) != PackTrustDiagnostic.Accepted || captured is null) throw new InvalidDataException();
             var value = captured;
             // Cleared before returning so the finally block zeroes the buffer only on failure
             // paths.

@@ -127,7 +127,7 @@ public sealed class JourneyOutbox
             catch (IOException) { return; }
             // Exact content written, kept so the finally block deletes only a lock this call
             // created.
-            heldGate = JsonSerializer.Serialize(new Pending(JourneyDiagnostic.Create("runtime", "prune")));
+            heldGate = JsonSerializer.Serialize(new Pending(JourneyDiagnostic.Create("navigator", "runtime", JourneyDiagnostic.NewId(), "run", "observed", "none")));
             await gate.WriteAsync(Encoding.UTF8.GetBytes(heldGate), cancellationToken);
             Prune();
             var server = new Uri(_server);
