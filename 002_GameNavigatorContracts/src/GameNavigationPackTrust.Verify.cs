@@ -46,7 +46,7 @@ public static partial class GameNavigationPackTrust
         var statementBytes = Convert.FromBase64String(envelope.Statement);
         using (var key = ECDsa.Create())
         {
-            key.ImportFromPem(publicKeyPem ?? ReleaseManifestTrust.PublicKeyPem);
+            key.ImportFromPem(publicKeyPem ?? IndexTestContext.Value?.PublicKeyPem ?? ReleaseManifestTrust.PublicKeyPem);
             if (!key.VerifyData(statementBytes, Convert.FromBase64String(envelope.Signature), HashAlgorithmName.SHA256,
                 DSASignatureFormat.Rfc3279DerSequence)) return PackTrustDiagnostic.Rejected;
         }

@@ -285,9 +285,9 @@ public static partial class GameNavigationPackTrust
                                 enforce: key.Enforce, traceOnlyUnsigned: true, journalProjection: IsJournalProjection(directory));
                             // The tree is fingerprinted before and after verification; if the
                             // payload changed meanwhile the result may describe different files,
-                            // so it is rejected rather than cached.
+                            // so it is rejected rather than cached. A rejected pack takes the same path.
                             var confirmed = Fingerprint(key);
-                            if (confirmed.Payload != fingerprint.Payload) throw new InvalidDataException();
+                            if (confirmed.Payload != fingerprint.Payload || result == PackTrustDiagnostic.Rejected) throw new InvalidDataException();
                             if (result == PackTrustDiagnostic.UnsignedWarning) TraceUnsignedIndexOnce(directory);
                             state = new(confirmed, true, testTime.GetTimestamp());
                         }
