@@ -55,4 +55,33 @@ public class SetupTests
             Assert.Contains("'GNSTAGE:" + stage + "'", script);
         Assert.Contains("Installation failed", script);
     }
+
+    [Fact]
+    public void FailuresAreClassifiedByTypeCodeAndTheMostSpecificPhrase()
+    {
+        Assert.Equal(SetupFailureKind.DiskFull, SetupFailureCopy.Classify(new Exception("outer", new IOException("full", unchecked((int)0x80070070)))));
+        Assert.Equal(SetupFailureKind.Installation, SetupFailureCopy.Classify(new InvalidOperationException("full") { HResult = unchecked((int)0x80070070) }));
+        Assert.Equal(SetupFailureKind.AccessDenied, SetupFailureCopy.Classify(new UnauthorizedAccessException()));
+        Assert.Equal(SetupFailureKind.Curl, SetupFailureCopy.Classify(new IOException("setup needs curl.exe", new InvalidDataException("integrity"))));
+        Assert.Equal(SetupFailureKind.PackageHash, SetupFailureCopy.Classify(new IOException("Installation failed", new InvalidDataException("integrity"))));
+        Assert.Equal(SetupFailureKind.PackageShort, SetupFailureCopy.Classify(new SetupLaunchException(SetupFailureKind.Updater, new IOException("Download ended before the end"))));
+        Assert.Equal(SetupFailureKind.Verification, SetupFailureCopy.Classify(new InvalidDataException("bad zip")));
+        Assert.Equal(SetupFailureKind.Network, SetupFailureCopy.Classify(new System.Net.Http.HttpRequestException("refused")));
+        Assert.Equal(SetupFailureKind.DownloadTimeout, SetupFailureCopy.Classify(new IOException("x", new SetupDownloadTimeoutException())));
+        Assert.StartsWith("Access was denied", SetupFailureCopy.Message(new UnauthorizedAccessException(), "en"));
+        Assert.StartsWith("このパソコンに Windows 付属の curl.exe", SetupFailureCopy.Message(new IOException("setup-step:curl"), "ja-JP"));
+    }
+
+    [Fact]
+    public void UpdaterResultReadsExitCodeAndOutput()
+    {
+        Assert.Null(SetupFailureCopy.UpdaterResult(0, "GNSTAGE:launch"));
+        Assert.Equal(SetupFailureKind.Updater, Kind(SetupFailureCopy.UpdaterResult(1, "Installation failed: locked")));
+        Assert.Equal(SetupFailureKind.Updater, Kind(SetupFailureCopy.UpdaterResult(2, "")));
+        Assert.Equal(SetupFailureKind.PackageHash, Kind(SetupFailureCopy.UpdaterResult(1, "Play package integrity check failed. The installed Play will open.")));
+        Assert.Equal(SetupFailureKind.Continued, Kind(SetupFailureCopy.UpdaterResult(0, "the installed play runtime is unchanged")));
+        Assert.Equal(SetupFailureKind.Continued, Kind(SetupFailureCopy.UpdaterResult(1, "Installation failed. 已经装好的 Play 会继续打开")));
+    }
+
+    static SetupFailureKind? Kind(Exception? error) => Assert.IsType<SetupLaunchException>(error).Kind;
 }
