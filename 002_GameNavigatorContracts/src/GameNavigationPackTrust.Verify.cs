@@ -9,9 +9,10 @@ public static partial class GameNavigationPackTrust
 {
     /// <summary>
     /// Checks the pack folder against its signed statement, then the statement's sequence against
-    /// the local rollback record. Every verified file is handed to the callback with its relative
-    /// path; the bytes are only lent, so a caller that keeps them copies them. A damaged rollback
-    /// record is thrown as TrustStateException rather than reported as Rejected.
+    /// the local rollback record. The key is publicKeyPem, else the one LoadVerifiedIndex names.
+    /// Every verified file is handed to the callback with its relative path; the bytes are only
+    /// lent, so a caller that keeps them copies them. A damaged rollback record is thrown as
+    /// TrustStateException rather than reported as Rejected.
     /// </summary>
     private static PackTrustDiagnostic VerifyDirectoryCore(string directory, string dataRoot, string packId, string? gameId,
         string? version, string? build, bool? enforce, string? publicKeyPem, Action<PackTrustDiagnostic>? diagnostic,
