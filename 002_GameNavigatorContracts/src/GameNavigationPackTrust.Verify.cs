@@ -105,6 +105,8 @@ public static partial class GameNavigationPackTrust
 
     private static T ReadUnique<T>(byte[] rawBytes)
     {
+        // Duplicate keys are rejected before deserializing, since the serializer would otherwise
+        // keep one of them silently.
         using (var document = JsonDocument.Parse(rawBytes)) RequireUnique(document.RootElement);
         return JsonSerializer.Deserialize<T>(rawBytes, Options) ?? throw new InvalidDataException();
     }

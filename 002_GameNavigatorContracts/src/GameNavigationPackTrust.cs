@@ -158,11 +158,7 @@ public static partial class GameNavigationPackTrust
 
     private static SequenceState ReadSequence(string path)
     {
-        var rawBytes = ReadBounded(path, 4096);
-        // Duplicate keys are rejected before deserializing, since the serializer would otherwise
-        // keep one of them silently.
-        using (var document = JsonDocument.Parse(rawBytes)) RequireUnique(document.RootElement);
-        var value = JsonSerializer.Deserialize<SequenceState>(rawBytes, Options);
+        var value = ReadUnique<SequenceState>(ReadBounded(path, 4096));
         // Sequence numbers start at 1, and the digest must be exactly 64 lowercase hex characters.
         if (value is null || value.Sequence <= 0 || !Regex.IsMatch(value.Digest ?? "", "\\A[a-f0-9]{64}\\z"))
             throw new InvalidDataException();
