@@ -261,7 +261,8 @@ internal sealed class SetupWindow : Form
                 {
                     lastPaint = watch.Elapsed;
                     // Multiplying before dividing keeps integer precision. For example, 26,214,400
-                    // of 52,428,800 bytes gives 50.
+                    // of 52,428,800 bytes gives 50. The marquee of the start gives way to the fill.
+                    progress.Style = ProgressBarStyle.Continuous;
                     progress.Value = (int)(received * 100 / size);
                     // Sizes are shown in MiB (1,048,576 bytes). For example, 52,428,800 bytes
                     // shows as 50.0.

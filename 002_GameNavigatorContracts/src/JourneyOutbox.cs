@@ -104,8 +104,9 @@ public sealed class JourneyOutbox
         {
             if (!SafeRoot()) return;
             var gatePath = Path.Combine(_root, ".flush.lock");
-            // The lock file counts as held only while it parses as a valid pending record with
-            // attempts in range; any other content is treated as stale and removed.
+            // The lock file counts as held while another process keeps it open, or while it parses
+            // as a valid pending record with attempts in range; any other content is treated as
+            // stale and removed.
             if (File.Exists(gatePath))
             {
                 try
@@ -114,6 +115,7 @@ public sealed class JourneyOutbox
                     if (held?.Event is not null && held.Event.Valid(DateTimeOffset.UtcNow) &&
                         held.Attempts is >= 0 and < MaxAttempts) return; // another local process is flushing
                 }
+                catch (IOException) { return; } // open in another local process that is flushing
                 catch { }
                 File.Delete(gatePath); // abandoned, malformed, or duplicate gate
             }
@@ -139,8 +141,9 @@ public sealed class JourneyOutbox
             using var owned = handler is null
                 ? new SocketsHttpHandler { AllowAutoRedirect = false, ConnectTimeout = TimeSpan.FromMilliseconds(300) }
                 : null;
-            using var transport = handler ?? owned!;
-            using var client = new HttpClient(transport)
+            // A caller's handler stays undisposed, so it serves its later flushes too.
+            var transport = handler ?? owned!;
+            using var client = new HttpClient(transport, false)
             { Timeout = Timeout.InfiniteTimeSpan, BaseAddress = new Uri(server.GetLeftPart(UriPartial.Authority)) };
             // At most 32 records per flush; the rest wait for a later one.
             var paths = Directory.EnumerateFiles(_root, "*.json").Take(32).ToArray();

@@ -110,11 +110,14 @@ public class ContractsTests : IDisposable
         }
         using var accepting = Journey(posted, HttpStatusCode.Accepted);
         var accepted = new JourneyOutbox(root, accepting.Address.ToString());
-        var record = Install();
-        Assert.True(accepted.Enqueue(record));
-        await accepted.FlushAsync();
-        Assert.Empty(Queued());
-        Assert.Contains(record.EventId, posted.Last());
+        using var handler = new SocketsHttpHandler();
+        foreach (var record in new[] { Install(), Install() })
+        {
+            Assert.True(accepted.Enqueue(record));
+            await accepted.FlushAsync(default, handler);
+            Assert.Empty(Queued());
+            Assert.Contains(record.EventId, posted.Last());
+        }
     }
 
     [Fact]
@@ -125,6 +128,10 @@ public class ContractsTests : IDisposable
         var outbox = new JourneyOutbox(root, server.Address.ToString());
         Assert.True(outbox.Enqueue(Install()));
         var gate = Path.Combine(root, "journey-outbox", ".flush.lock");
+        using (new FileStream(gate, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            await outbox.FlushAsync();
+        Assert.Empty(posted);
+        Assert.True(File.Exists(gate));
         File.WriteAllText(gate, JsonSerializer.Serialize(new { Event = JourneyDiagnostic.Create("navigator", "runtime", JourneyDiagnostic.NewId(), "run", "observed", "none"), Attempts = 0 }));
         await outbox.FlushAsync();
         Assert.Empty(posted);
